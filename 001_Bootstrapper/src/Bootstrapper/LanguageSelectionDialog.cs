@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using Setup.Properties;
+using Bootstrapper.Properties;
 
 namespace Bootstrapper
 {

@@ -382,6 +382,8 @@ namespace Bootstrapper
                 {
                     supportedVersions.Add(new PhotoshopInstallationInfo(guid.Code, guid.HostGuid, guid.Version, guid.MinorVersion));
                 }
+                // Writes GI_INSTALLED, which GetLanguage reads.
+                supportedVersions.Add(new GeographicImagerInstallationInfo());
 
                 InstallationInfo.FindInstalledVersions(_session, supportedVersions);
                 return _session;

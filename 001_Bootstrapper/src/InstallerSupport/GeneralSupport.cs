@@ -160,7 +160,7 @@ namespace InstallerSupport
 
             // Files are looked up under CommonApplicationData\Evviza\Installer. EnumerateFiles
             // throws DirectoryNotFoundException if that folder does not exist.
-            DirectoryInfo dirEvvizaInstallerData = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Avenza\Installer");
+            DirectoryInfo dirEvvizaInstallerData = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Evviza\Installer");
 
             // If no installed version was found, every file matching msiName.* here is deleted.
             foreach (var file in dirEvvizaInstallerData.EnumerateFiles(msiName + ".*"))

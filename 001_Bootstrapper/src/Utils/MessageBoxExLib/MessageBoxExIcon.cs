@@ -1,0 +1,12 @@
+namespace Utils.MessageBoxExLib
+{
+    /// <summary>
+    /// The system icon shown beside the message.
+    /// </summary>
+    public enum MessageBoxExIcon
+    {
+        Information,
+        Warning,
+        Error
+    }
+}
