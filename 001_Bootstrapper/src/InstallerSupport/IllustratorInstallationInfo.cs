@@ -8,7 +8,7 @@ namespace InstallerSupport
     /// <summary>
     /// Information about an installation of Illustrator.
     /// </summary>
-    internal class IllustratorInstallationInfo : InstallationInfo
+    internal partial class IllustratorInstallationInfo : InstallationInfo
     {
         private const string kInstalled = "1";
         private const string kNotInstalled = "";

@@ -7,7 +7,7 @@ namespace InstallerSupport
     /// <summary>
     /// One supported host version; subclasses set Installed in CheckIfInstalled.
     /// </summary>
-    abstract class InstallationInfo
+    abstract partial class InstallationInfo
     {
         public InstallationInfo(string versionName)
         {

@@ -10,7 +10,7 @@ namespace InstallerSupport
     /// <summary>
     /// Information about an installation of Photoshop.
     /// </summary>
-    internal class PhotoshopInstallationInfo : InstallationInfo
+    internal partial class PhotoshopInstallationInfo : InstallationInfo
     {
         /// <summary>
         /// Written into the PS_&lt;version&gt;_INSTALLED property when this host qualifies;
