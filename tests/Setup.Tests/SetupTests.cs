@@ -25,6 +25,8 @@ namespace Tests
         public SetupTests()
         {
             machine.ClaimFolder(Path.GetDirectoryName(Packages));
+            // Where Setup starts msiexec under Mono, whose Environment.SystemDirectory is empty.
+            machine.PlaceFile("/msiexec.exe", Path.Combine(TestMachine.StandIns, "msiexec.exe"));
         }
 
         public void Dispose()
@@ -76,10 +78,10 @@ namespace Tests
             {
                 setup.WaitForWindow(DialogTitle);
                 setup.Click("English");
-                setup.Keys("Down");
+                Screen.Keys("Down");
                 // Mono names X windows in mangled UTF-8, so the Chinese title is told by what it is not.
                 setup.WaitForWindow(@"^[^S].* 7\.0\.1$");
-                setup.Keys("Return");
+                Screen.Keys("Return");
 
                 Assert.Matches(@"msiexec /i \S+ +TRANSFORMS=:zh-CN\.mst", setup.WaitForExit());
             }
@@ -207,7 +209,7 @@ namespace Tests
             var second = new Thread(() => program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             second.Start();
 
-            SetupProcess.PressEnterOn(@" 7\.0\.1 Setup$");
+            Screen.PressEnter(@" 7\.0\.1 Setup$");
 
             Assert.True(second.Join(10000));
             mutex.ReleaseMutex();

@@ -29,6 +29,7 @@ namespace Tests
 
         readonly List<KeyValuePair<RegistryHive, string>> keys = new List<KeyValuePair<RegistryHive, string>>();
         readonly List<KeyValuePair<string, string>> movedFolders = new List<KeyValuePair<string, string>>();
+        readonly List<KeyValuePair<string, string>> movedFiles = new List<KeyValuePair<string, string>>();
 
         public TestMachine()
         {
@@ -70,12 +71,26 @@ namespace Tests
         /// </summary>
         public void ClaimFolder(string folder)
         {
-            string aside = Path.Combine(Root, "aside-" + movedFolders.Count);
+            string aside = folder + ".aside";
             if (Directory.Exists(folder))
             {
                 Directory.Move(folder, aside);
             }
             movedFolders.Add(new KeyValuePair<string, string>(folder, aside));
+        }
+
+        /// <summary>
+        /// Puts a copy of the source at path until the test ends, moving aside what was there.
+        /// </summary>
+        public void PlaceFile(string path, string source)
+        {
+            string aside = path + ".aside";
+            if (File.Exists(path))
+            {
+                File.Move(path, aside);
+            }
+            File.Copy(source, path);
+            movedFiles.Add(new KeyValuePair<string, string>(path, aside));
         }
 
         /// <summary>
@@ -130,6 +145,14 @@ namespace Tests
                 if (Directory.Exists(folder.Value))
                 {
                     Directory.Move(folder.Value, folder.Key);
+                }
+            }
+            foreach (var file in movedFiles)
+            {
+                File.Delete(file.Key);
+                if (File.Exists(file.Value))
+                {
+                    File.Move(file.Value, file.Key);
                 }
             }
             Directory.Delete(Root, true);
