@@ -97,11 +97,13 @@ namespace Utils.MessageBoxExLib
 
                 FlowLayoutPanel messagePanel = new FlowLayoutPanel();
                 messagePanel.AutoSize = true;
+                messagePanel.WrapContents = false;
                 messagePanel.Controls.Add(picture);
                 messagePanel.Controls.Add(label);
 
                 FlowLayoutPanel buttonPanel = new FlowLayoutPanel();
                 buttonPanel.AutoSize = true;
+                buttonPanel.WrapContents = false;
                 buttonPanel.Anchor = AnchorStyles.Right;
                 foreach (MessageBoxExButton button in _buttons)
                 {
