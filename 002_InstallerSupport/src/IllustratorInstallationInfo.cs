@@ -7,17 +7,9 @@ namespace InstallerSupport
     /// </summary>
     internal partial class IllustratorInstallationInfo
     {
-        /// <summary>
-        /// One entry for each supported version in GuidInfo.
-        /// </summary>
         public static IList<InstallationInfo> GetSupportedIllustratorVersions(Session session)
         {
-            List<InstallationInfo> supportedVersions = new List<InstallationInfo>();
-            foreach (GuidInfo guid in GuidInfo.GetSupportedGuidInfo())
-            {
-                supportedVersions.Add(new IllustratorInstallationInfo(guid.Code, guid.HostGuid, guid.Version, guid.MinorVersion));
-            }
-            return supportedVersions;
+            return GetSupportedVersions(guid => new IllustratorInstallationInfo(guid.Code, guid.HostGuid, guid.Version, guid.MinorVersion));
         }
 
         public static void DetectMinorVersion(Session session, GuidInfo guidInfo)

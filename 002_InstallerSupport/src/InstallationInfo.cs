@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace InstallerSupport
 {
     /// <summary>
@@ -5,6 +9,14 @@ namespace InstallerSupport
     /// </summary>
     abstract partial class InstallationInfo
     {
+        /// <summary>
+        /// One entry for each supported version in GuidInfo.
+        /// </summary>
+        protected static IList<InstallationInfo> GetSupportedVersions(Func<GuidInfo, InstallationInfo> create)
+        {
+            return GuidInfo.GetSupportedGuidInfo().Select(create).ToList();
+        }
+
         /// <summary>
         /// For a detected host (its installed property is set), records in
         /// P.&lt;Code&gt;_Minor_Version_Supported whether its D.&lt;Code&gt;_Installed_Minor_Version

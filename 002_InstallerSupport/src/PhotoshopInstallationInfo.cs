@@ -15,17 +15,9 @@ namespace InstallerSupport
         private const string kUxpPanelPackagePropertyName = "D.UxpPanelPackage";
         private const string kUxpPanelIdPropertyName = "P.UxpPanelId";
 
-        /// <summary>
-        /// One entry for each supported version in GuidInfo.
-        /// </summary>
         public static IList<InstallationInfo> GetSupportedPhotoshopVersions(Session session)
         {
-            List<InstallationInfo> supportedVersions = new List<InstallationInfo>();
-            foreach (GuidInfo guid in GuidInfo.GetSupportedGuidInfo())
-            {
-                supportedVersions.Add(new PhotoshopInstallationInfo(guid.Code, guid.HostGuid, guid.Version, guid.MinorVersion));
-            }
-            return supportedVersions;
+            return GetSupportedVersions(guid => new PhotoshopInstallationInfo(guid.Code, guid.HostGuid, guid.Version, guid.MinorVersion));
         }
 
         public static void DetectMinorVersion(Session session, GuidInfo guidInfo)
