@@ -15,7 +15,11 @@ static class Program
         var features = new Dictionary<string, FeatureInfo>();
         for (int i = 1; i < args.Length; i++)
         {
-            bool feature = args[i] == "-f" && ++i < args.Length;
+            bool feature = args[i] == "-f" && i + 1 < args.Length;
+            if (feature)
+            {
+                i++;
+            }
             int split = args[i].IndexOf('=');
             if (split <= 0)
             {
