@@ -5,12 +5,14 @@
 //   PatchInstallerTool           the maker's patch tool, embedded in Setup.exe: reports that it
 //                                ran and exits 0.
 //   uninstallGI, uninstallMP     an earlier version's NSIS uninstaller: removes its own install
-//                                folder.
+//                                folder and the HKLM\SOFTWARE\Evviza\<product>\<version> key whose
+//                                InstallPath it is.
 //   netsh                        "advfirewall firewall show|add|delete rule name=..." over the rules
 //                                kept in firewall-rules.txt beside it; show exits 0 only for a
 //                                rule that exists.
 //   UnifiedPluginInstallerAgent  Adobe's plug-in installer agent: "/install <package>" and
-//                                "/remove <id>" over the panels kept in panels.txt beside it.
+//                                "/remove <id>" over the panels kept in panels.txt beside it; an
+//                                installed panel is replaced.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +20,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.Win32;
 
 static class Program
 {
@@ -30,6 +33,7 @@ static class Program
         {
             Directory.Delete(Here, true);
             Console.WriteLine("Removed " + Here);
+            DeleteInstallKey();
             return 0;
         }
         switch (name)
@@ -46,6 +50,32 @@ static class Program
         }
         Console.Error.WriteLine("Unknown stand-in '" + name + "'.");
         return 1;
+    }
+
+    static void DeleteInstallKey()
+    {
+        using (var products = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Evviza"))
+        {
+            foreach (string product in products?.GetSubKeyNames() ?? new string[0])
+            {
+                using (var versions = products.OpenSubKey(product, true))
+                {
+                    foreach (string version in versions.GetSubKeyNames())
+                    {
+                        string installPath;
+                        using (var key = versions.OpenSubKey(version))
+                        {
+                            installPath = key.GetValue("InstallPath") as string;
+                        }
+                        if (installPath != null && Path.GetFullPath(installPath).TrimEnd('/', '\\') == Here)
+                        {
+                            versions.DeleteSubKeyTree(version);
+                            Console.WriteLine("Removed HKLM\\SOFTWARE\\Evviza\\" + product + "\\" + version);
+                        }
+                    }
+                }
+            }
+        }
     }
 
     static int Msiexec(string[] args)
@@ -97,7 +127,9 @@ static class Program
         List<string> panels = File.Exists(store) ? File.ReadAllLines(store).ToList() : new List<string>();
         if (args.Length == 2 && args[0] == "/install" && File.Exists(args[1]))
         {
-            panels.Add(Path.GetFileNameWithoutExtension(args[1]));
+            string panel = Path.GetFileNameWithoutExtension(args[1]);
+            panels.Remove(panel);
+            panels.Add(panel);
             Console.WriteLine("Installation successful: " + args[1]);
         }
         else if (args.Length == 2 && args[0] == "/remove" && panels.Remove(args[1]))

@@ -194,6 +194,7 @@ namespace Tests
             AssertSuccess(Actions.UninstallNsis(session));
 
             Assert.False(Directory.Exists(earlier));
+            Assert.Null(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Evviza\MAPublisher\10.0"));
             Assert.Contains("Info: NSIS installation '10.0' was uninstalled.", session.LogLines);
         }
 
@@ -239,6 +240,7 @@ namespace Tests
             File.WriteAllText(package, "");
             var session = NewSession("D.UxpAgentPath=" + agent, "D.UxpPanelPackage=" + package);
 
+            AssertSuccess(Actions.AddPanel(session));
             AssertSuccess(Actions.AddPanel(session));
 
             Assert.Equal(new[] { "panel" }, File.ReadAllLines(Path.Combine(Path.GetDirectoryName(agent), "panels.txt")));

@@ -57,6 +57,7 @@ namespace Tests
             string output = SetupProcess.Run("/silent /language zh_CN /analytics 1 /debuglog \"" + log + "\"");
 
             Assert.False(Directory.Exists(earlier));
+            Assert.Null(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(ProductKey + @"\6.0"));
             Assert.Matches(@"msiexec /i \S+" + PackagePrefix + @"\.7\.0\.1\.68 /quiet /norestart WIXUI_EXITDIALOGOPTIONALCHECKBOX=1 TRANSFORMS=:zh-CN\.mst /L\*V """ + Regex.Escape(log) + @"""$", output.Split('\n').First(line => line.StartsWith("msiexec")));
             Assert.Matches(@"^msiexec /i .*\n\*+ PATCH LOG \*+\r?\nPatchInstallerTool stand-in: nothing to patch\.", File.ReadAllText(log, Encoding.Unicode));
             Assert.Equal(new[] { PackagePrefix + ".7.0.1.68" }, Directory.GetFiles(Packages).Select(Path.GetFileName));
