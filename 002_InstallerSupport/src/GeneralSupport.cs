@@ -427,8 +427,8 @@ namespace InstallerSupport
                     //If there are some XML files in the folder, we show a different prompt.
                     string[] individualUserSettingFiles = Directory.GetFiles(personalDataFolder, "*.xml", SearchOption.TopDirectoryOnly);
                     // With .xml settings present the user is asked Yes/No: Yes keeps the folder
-                    // but removes license and settings files, No deletes the whole folder. Without
-                    // them an OK notice is shown and the folder is deleted.
+                    // and its settings files but removes the license files, No deletes the whole
+                    // folder. Without them an OK notice is shown and the folder is deleted.
                     if (individualUserSettingFiles.Length > 0)
                     {
                         messageBoxEx.Text = session["LangUninstConfirmFinal1"];
@@ -475,19 +475,13 @@ namespace InstallerSupport
             {
                 try
                 {
-                    // Only top-level .lic and .xml files are removed here; other files and
-                    // subfolders stay.
+                    // Only top-level .lic files are removed here; settings files, other files
+                    // and subfolders stay.
                     var di = new DirectoryInfo(personalDataFolder);
                     if (di != null)
                     {
                         var licFiles = di.GetFiles("*.lic");
                         foreach (var item in licFiles)
-                        {
-                            item.Delete();
-                        }
-
-                        var xmlFiles = di.GetFiles("*.xml");
-                        foreach (var item in xmlFiles)
                         {
                             item.Delete();
                         }
@@ -502,7 +496,7 @@ namespace InstallerSupport
         }
 
         /// <summary>
-        /// Recursive copy; File.Copy without overwrite throws if a target file already exists.
+        /// Recursive copy; a target file of the same name is overwritten.
         /// </summary>
         private static void Copy(string sourceDir, string targetDir)
         {
@@ -513,7 +507,7 @@ namespace InstallerSupport
             string[] files = Directory.GetFiles(sourceDir);
             foreach (string file in files)
             {
-                File.Copy(file, Path.Combine(targetDir, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(targetDir, Path.GetFileName(file)), true);
             }
             string[] subDirs = Directory.GetDirectories(sourceDir);
             foreach (string subDir in subDirs)
@@ -533,8 +527,7 @@ namespace InstallerSupport
                 && !File.Exists(personalDataFolderOfPreviousVersion + "\\migrated.flag"))
             {
                 Copy(personalDataFolderOfPreviousVersion, personalDataFolder);
-                // The flag is written only after Copy returns, so a copy that throws part-way
-                // leaves no flag and is retried on the next run.
+                // The flag is written only after Copy returns, so the copy runs once.
                 File.Create(personalDataFolderOfPreviousVersion + "\\migrated.flag").Dispose();
             }
             return true;

@@ -190,12 +190,10 @@ namespace InstallerSupport
             return ActionResult.Success;
         }
 
-        /// <summary>
-        /// Intentionally returns Success without touching any folder.
-        /// </summary>
         [CustomAction]
         public static ActionResult DeleteAddDataFolder(Session session)
         {
+            GeneralSupport.DeleteAppDataFolder(session);
             return ActionResult.Success;
         }
 

@@ -290,15 +290,41 @@ namespace Tests
             Assert.Equal("", session["P.AICC2024_Minor_Version_Supported"]);
         }
 
-        [Fact]
-        public void DeleteAddDataFolderLeavesTheDataFolder()
+        string DataFolder()
         {
-            string data = machine.Folder("data");
+            string data = machine.Folder("data", "sub");
+            File.WriteAllText(Path.Combine(data, "x.txt"), "");
+            data = Path.GetDirectoryName(data);
             File.WriteAllText(Path.Combine(data, "user.lic"), "");
+            File.WriteAllText(Path.Combine(data, "settings.xml"), "");
+            return data;
+        }
+
+        [Fact]
+        public void DeleteAddDataFolderDeletesTheDataFolderWhenToldToClear()
+        {
+            string data = DataFolder();
 
             AssertSuccess(Actions.DeleteAddDataFolder(NewSession("D.AppDataProduct=" + data, "CLEARAPPFOLDERAFTERUNINSTALLED=1")));
 
-            Assert.True(File.Exists(Path.Combine(data, "user.lic")));
+            Assert.False(Directory.Exists(data));
+        }
+
+        [Fact]
+        public void DeleteAddDataFolderKeepsTheSettingsWhenTheUserKeepsPreferences()
+        {
+            string data = DataFolder();
+            var session = NewSession("D.AppDataProduct=" + data, "P.ProductName=Uninstall Test", "LangUninstConfirmFinal1=Keep your preferences?");
+            var shown = new Thread(() => Actions.DeleteAddDataFolder(session));
+            shown.Start();
+
+            Screen.WaitForWindow("^Uninstall Test$");
+            Screen.Click("Yes");
+
+            Assert.True(shown.Join(10000));
+            Assert.False(File.Exists(Path.Combine(data, "user.lic")));
+            Assert.True(File.Exists(Path.Combine(data, "settings.xml")));
+            Assert.True(File.Exists(Path.Combine(data, "sub", "x.txt")));
         }
 
         [Fact]
@@ -306,7 +332,8 @@ namespace Tests
         {
             string previous = machine.Folder("previous", "styles");
             File.WriteAllText(Path.Combine(previous, "a.xml"), "a");
-            string current = machine.Folder("current");
+            string current = Path.GetDirectoryName(machine.Folder("current", "styles"));
+            File.WriteAllText(Path.Combine(current, "styles", "a.xml"), "new");
             var session = NewSession("D.AppDataProduct=" + current, "D.AppDataProductOfPreviousVersion=" + Path.GetDirectoryName(previous));
 
             AssertSuccess(Actions.MigrateDataFromPreviousVersion(session));

@@ -17,7 +17,7 @@ namespace Tests
         static readonly string ProductKey = @"SOFTWARE\Evviza\" + MSIHelper.ProductName;
         static readonly string PackagePrefix = MSIHelper.ProductName.Replace(" ", "");
         static readonly string Packages = Path.Combine(TestMachine.CommonApplicationData, "Evviza", "Installer");
-        const string Photoshop2025 = "{18455259-BEE7-442C-89FE-DE31ED630B2B}";
+        const string Photoshop2024 = "{001CC14F-CE34-48EC-8BDF-B2073FB76287}";
         const string DialogTitle = @"^Setup 7\.0\.1$";
 
         readonly TestMachine machine = new TestMachine();
@@ -110,8 +110,8 @@ namespace Tests
         [Fact]
         public void OkWithPhotoshopOnlyInChineseAsksForChinese()
         {
-            machine.RegisterPhotoshop(Photoshop2025, "26.10.0.0", "zh_CN");
-            machine.SetValue(RegistryHive.CurrentUser, @"Software\Adobe\Photoshop\190.0", "uiLanguageKey 2025", "zh_CN");
+            machine.RegisterPhotoshop(Photoshop2024, "25.12.0.0", "zh_CN");
+            machine.SetValue(RegistryHive.CurrentUser, @"Software\Adobe\Photoshop\180.0", "uiLanguageKey 2024", "zh_CN");
 
             AssertOkIsRefused("^English Photoshop not found$");
         }

@@ -47,9 +47,8 @@ namespace InstallerSupport
             :
             base(versionName)
         {
-            // As with Photoshop, entries are split on commas without trimming, so a space after a
-            // comma prevents the "{" test from matching.
-            this.ClsidKeyAddressList = guidKeyAddress.Split(',');
+            // As with Photoshop, entries are split on commas and trimmed.
+            this.ClsidKeyAddressList = Array.ConvertAll(guidKeyAddress.Split(','), entry => entry.Trim());
             this.Version = version;
             this.SupportedMinorVersion = supportedMinorVersion;
         }

@@ -49,10 +49,8 @@ namespace InstallerSupport
             : base(versionName)
         {
             // A comma-separated list is tried entry by entry, and a later one is read only if the
-            // earlier ones fail. Entries are not trimmed, so "ProgId, {GUID}" leaves a leading
-            // space on the GUID; that entry then fails the StartsWith("{") test and is looked up
-            // as a ProgID.
-            this.ClsidKeyAddressList = guidKeyAddress.Split(',');
+            // earlier ones fail. Entries are trimmed, so "ProgId, {GUID}" is read as a CLSID too.
+            this.ClsidKeyAddressList = Array.ConvertAll(guidKeyAddress.Split(','), entry => entry.Trim());
             this.Version = version;
             this.SupportedMinorVersion = supportedMinorVersion;
         }
