@@ -406,7 +406,7 @@ namespace InstallerSupport
         /// </summary>
         public static bool DeleteAppDataFolder(Session session)
         {
-            // Decides between deleting the whole data folder and deleting only its .lic and .xml
+            // Decides between deleting the whole data folder and deleting only its top-level .lic
             // files.
             var deleteFolderWithoutConfirmation = false;// if the user choose to 'keep user preferences after uninstall', then we need to remove the user license files and keep the setting files after user confirm
 
