@@ -8,7 +8,7 @@
 
 typedef struct {
     int size, major, minor, build, platform;
-    char csdVersion[128];
+    unsigned short csdVersion[128]; /* WCHAR */
     unsigned short servicePackMajor, servicePackMinor;
     short suiteMask;
     unsigned char productType, reserved;

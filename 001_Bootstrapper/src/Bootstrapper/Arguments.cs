@@ -240,14 +240,14 @@ namespace Bootstrapper
 
         public void OutputUsage(string prefix)
         {
+            // Created only for its side effect, which attaches or opens a console so the writes
+            // below are visible from a Windows Forms process.
+            ConsoleHelper console = new ConsoleHelper();
+
             if(!string.IsNullOrEmpty(prefix))
             {
                 Console.Write(prefix + "\n\n");
             }
-
-            // Created only for its side effect, which attaches or opens a console so the writes
-            // below are visible from a Windows Forms process.
-            ConsoleHelper console = new ConsoleHelper();
 
             Console.WriteLine("Usage: Setup.exe [arguments]");
             Console.WriteLine();
@@ -287,6 +287,8 @@ namespace Bootstrapper
             Console.WriteLine();
             // Only printed. No input is read here.
             Console.WriteLine("Press <Enter> to continue");
+            // Kept reachable to here: its finalizer may free the console.
+            GC.KeepAlive(console);
         }
 
         private Action<Settings, List<string>> LeftoverArgumentCallback;

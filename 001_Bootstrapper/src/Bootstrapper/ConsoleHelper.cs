@@ -15,10 +15,9 @@ namespace Bootstrapper
                 // only if that fails.
                 if (!AttachConsole(ATTACH_TO_PARENT_PROCESS))
                 {
-                    AllocConsole();
-                    // Set only after AllocConsole, so the finalizer frees only a console this
-                    // class allocated. The flag is static and shared by every instance.
-                    Attached = true;
+                    // Set only when AllocConsole succeeds, so the finalizer frees only a console
+                    // this class allocated. The flag is static and shared by every instance.
+                    Attached = AllocConsole();
                 }
             }
         }

@@ -196,7 +196,6 @@ namespace Bootstrapper
         /// </summary>
         private void OnOkButtonClicked(object sender, EventArgs e)
         {
-            DialogResult = DialogResult.OK;
             bool bFound = false;
             bool bFoundCn = false;
             LanguageItem.ELanguage result;
@@ -306,6 +305,7 @@ namespace Bootstrapper
 
             if (bCanClose)
             {
+                DialogResult = DialogResult.OK;
                 Close();
             }
         }

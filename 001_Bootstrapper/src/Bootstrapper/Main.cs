@@ -47,17 +47,19 @@ namespace Bootstrapper
                                 {
                                     foreach (string version in allSupportedVersions)
                                     {
-                                        RegistryKey installedMPKey = mpKey.OpenSubKey(version);
-                                        if (installedMPKey != null)
+                                        using (RegistryKey installedMPKey = mpKey.OpenSubKey(version))
                                         {
-                                            // After the loop the path is non-null only if a
-                                            // version subkey passed CheckUninstaller, and the
-                                            // first such subkey wins.
-                                            NsisUninstallerPath = null;
-                                            if (CheckUninstaller(installedMPKey, version))
+                                            if (installedMPKey != null)
                                             {
-                                                Installed = true;
-                                                break;
+                                                // After the loop the path is non-null only if a
+                                                // version subkey passed CheckUninstaller, and the
+                                                // first such subkey wins.
+                                                NsisUninstallerPath = null;
+                                                if (CheckUninstaller(installedMPKey, version))
+                                                {
+                                                    Installed = true;
+                                                    break;
+                                                }
                                             }
                                         }
 
@@ -202,11 +204,14 @@ namespace Bootstrapper
             {
                 // Restores only after a successful save. ExtractToDirectory does not overwrite: a
                 // file that already exists makes it throw, which returns false and leaves earlier
-                // entries extracted.
+                // entries extracted and the archive in place. Once restored, the archive and the
+                // empty temp file beside it are deleted.
                 if (NsisSavedFilesPath != null && NsisProgramDataPath != null)
                 {
                     //keep the folder,ignore if it exists
                     ZipFile.ExtractToDirectory(NsisSavedFilesPath, NsisProgramDataPath);
+                    File.Delete(NsisSavedFilesPath);
+                    File.Delete(NsisSavedFilesPath.Substring(0, NsisSavedFilesPath.Length - kDataFileExtension.Length));
                 }
             }
             catch (Exception)
@@ -712,7 +717,9 @@ namespace Bootstrapper
             procPatch.StartInfo = procInfo;
             procPatch.Start();
 
-            string patchLog = procPatch.StandardOutput.ReadToEnd() + procPatch.StandardError.ReadToEnd();
+            // Standard error is read alongside, so neither full pipe can block the tool.
+            var patchErrors = procPatch.StandardError.ReadToEndAsync();
+            string patchLog = procPatch.StandardOutput.ReadToEnd() + patchErrors.Result;
             settings.patchLog = patchLog;
             procPatch.WaitForExit();
 

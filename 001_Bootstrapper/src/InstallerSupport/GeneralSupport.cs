@@ -125,16 +125,18 @@ namespace InstallerSupport
                         {
                             foreach (var subKeyName in subKeyNames)
                             {
-                                RegistryKey currentProductKey = mainKey.OpenSubKey(subKeyName);
-                                if (currentProductKey != null)
+                                using (RegistryKey currentProductKey = mainKey.OpenSubKey(subKeyName))
                                 {
-                                    // A Version stored as a non-string registry type becomes null
-                                    // through 'as' and is skipped.
-                                    string currentProductVersion = currentProductKey.GetValue(kKeyVersion) as string;
-                                    if (!string.IsNullOrEmpty(currentProductVersion))
+                                    if (currentProductKey != null)
                                     {
-                                        string msiFileNamePrefix = msiName + '.' + currentProductVersion;
-                                        installedMSIList.Add(msiFileNamePrefix);
+                                        // A Version stored as a non-string registry type becomes null
+                                        // through 'as' and is skipped.
+                                        string currentProductVersion = currentProductKey.GetValue(kKeyVersion) as string;
+                                        if (!string.IsNullOrEmpty(currentProductVersion))
+                                        {
+                                            string msiFileNamePrefix = msiName + '.' + currentProductVersion;
+                                            installedMSIList.Add(msiFileNamePrefix);
+                                        }
                                     }
                                 }
                             }
@@ -379,6 +381,7 @@ namespace InstallerSupport
         /// Field order and sizes must mirror the native structure, because it is filled by
         /// marshalling. Do not reorder or retype the fields.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OSVERSIONINFOEX
         {
             // The OSVersionInfoSize field must be set to Marshal.SizeOf(typeof(OSVERSIONINFOEX))

@@ -53,27 +53,28 @@ namespace InstallerSupport
 
         private bool CheckWix(Session session, RegistryKey giKey, string installedPSName)
         {
-            // The opened subkey is never disposed.
-            RegistryKey giKey_ = giKey.OpenSubKey(installedPSName);
-            if (giKey_ != null && (giKey_.GetValue(GeographicImagerInstallationInfo.kGIKeyInstaller) as string) == "WIX")
+            using (RegistryKey giKey_ = giKey.OpenSubKey(installedPSName))
             {
-                // Found!
-                string giVersion = giKey_.GetValue(kGIKeyVersion) as string;
-                if (giVersion != null)
+                if (giKey_ != null && (giKey_.GetValue(GeographicImagerInstallationInfo.kGIKeyInstaller) as string) == "WIX")
                 {
-                    GeneralSupport.Log(session, installedPSName + " was installed GI " + giVersion + ".");
-                }
-                else
-                {
-                    GeneralSupport.Log(session, installedPSName + " was installed GI.");
-                }
-                // One property is written per qualifying subkey, so several hosts can be flagged
-                // in the same pass.
-                session[SetGIInstalledInPSPropertyName(installedPSName)] = kInstalled;
+                    // Found!
+                    string giVersion = giKey_.GetValue(kGIKeyVersion) as string;
+                    if (giVersion != null)
+                    {
+                        GeneralSupport.Log(session, installedPSName + " was installed GI " + giVersion + ".");
+                    }
+                    else
+                    {
+                        GeneralSupport.Log(session, installedPSName + " was installed GI.");
+                    }
+                    // One property is written per qualifying subkey, so several hosts can be flagged
+                    // in the same pass.
+                    session[SetGIInstalledInPSPropertyName(installedPSName)] = kInstalled;
 
-                this.Installed = true;
+                    this.Installed = true;
 
-                return true;
+                    return true;
+                }
             }
 
             return false;

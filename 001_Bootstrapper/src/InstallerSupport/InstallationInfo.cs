@@ -75,7 +75,9 @@ namespace InstallerSupport
             {
                 using (var proc = Process.Start(pi))
                 {
-                    string log = proc.StandardOutput.ReadToEnd() + proc.StandardError.ReadToEnd();
+                    // Standard error is read alongside, so neither full pipe can block the command.
+                    var errors = proc.StandardError.ReadToEndAsync();
+                    string log = proc.StandardOutput.ReadToEnd() + errors.Result;
                     proc.WaitForExit();
                     GeneralSupport.Log(session, log);
                     return proc.ExitCode;
