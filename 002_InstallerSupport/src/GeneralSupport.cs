@@ -150,34 +150,36 @@ namespace InstallerSupport
                                 {
                                     foreach (var name in subKeys)
                                     {
-                                        var subKey = buildKey.OpenSubKey(name);
-                                        if (subKey != null)
+                                        using (var subKey = buildKey.OpenSubKey(name))
                                         {
-                                            var home = subKey.GetValue("FME_HOME");
-                                            if (home != null)
+                                            if (subKey != null)
                                             {
-                                                var fmePath = home.ToString();
-                                                var exeInfo = new FileInfo(fmePath + "\\fme.exe");
-                                                if (exeInfo.Exists)
+                                                var home = subKey.GetValue("FME_HOME");
+                                                if (home != null)
                                                 {
-                                                    var fmeVersion = FileVersionInfo.GetVersionInfo(exeInfo.FullName);
-                                                    // Version numbers are of the format of "2021.0.1.0"
-                                                    if (fmeVersion.ProductName.StartsWith("FME(R) 2021."))
+                                                    var fmePath = home.ToString();
+                                                    var exeInfo = new FileInfo(fmePath + "\\fme.exe");
+                                                    if (exeInfo.Exists)
                                                     {
-                                                        session[GetFmeVersionPropertyName("2021")] = "1";
-                                                    } else {
-                                                        session[GetFmeVersionPropertyName(fmeVersion.FileMajorPart.ToString())] = "1";
+                                                        var fmeVersion = FileVersionInfo.GetVersionInfo(exeInfo.FullName);
+                                                        // Version numbers are of the format of "2021.0.1.0"
+                                                        if (fmeVersion.ProductName.StartsWith("FME(R) 2021."))
+                                                        {
+                                                            session[GetFmeVersionPropertyName("2021")] = "1";
+                                                        } else {
+                                                            session[GetFmeVersionPropertyName(fmeVersion.FileMajorPart.ToString())] = "1";
+                                                        }
+                                                        session[kFmePathPropertyName] = fmePath;
+                                                        session[kFmeDetectedPropertyName] = "1";
+                                                        Log(session, "FME found at '" + home.ToString() + "'.");
+                                                    } else
+                                                    {
+                                                        Log(session, "FME executable '" + exeInfo.FullName + "' was not found!");
                                                     }
-                                                    session[kFmePathPropertyName] = fmePath;
-                                                    session[kFmeDetectedPropertyName] = "1";
-                                                    Log(session, "FME found at '" + home.ToString() + "'.");
                                                 } else
                                                 {
-                                                    Log(session, "FME executable '" + exeInfo.FullName + "' was not found!");
+                                                    Log(session, "Registry value 'SOFTWARE\\Safe Software Inc.\\Feature Manipulation Engine\\BUILD\\FME_HOME' was not found!");
                                                 }
-                                            } else
-                                            {
-                                                Log(session, "Registry value 'SOFTWARE\\Safe Software Inc.\\Feature Manipulation Engine\\BUILD\\FME_HOME' was not found!");
                                             }
                                         }
                                     }

@@ -24,24 +24,26 @@ namespace InstallerSupport
         /// </summary>
         private bool CheckWix(Session session, RegistryKey GIKey, string InstalledPSName)
         {
-            var PSKey = GIKey.OpenSubKey(InstalledPSName);
-            if (PSKey != null)
+            using (var PSKey = GIKey.OpenSubKey(InstalledPSName))
             {
-                var installer = PSKey.GetValue(kGIKeyInstaller) as string;
-                if (installer == "WIX")
+                if (PSKey != null)
                 {
-                    var version = PSKey.GetValue(kGIKeyVersion) as string;
-                    if (version != null)
+                    var installer = PSKey.GetValue(kGIKeyInstaller) as string;
+                    if (installer == "WIX")
                     {
-                        GeneralSupport.Log(session, InstalledPSName + " was installed GI " + version + ".");
+                        var version = PSKey.GetValue(kGIKeyVersion) as string;
+                        if (version != null)
+                        {
+                            GeneralSupport.Log(session, InstalledPSName + " was installed GI " + version + ".");
+                        }
+                        else
+                        {
+                            GeneralSupport.Log(session, InstalledPSName + " was installed GI.");
+                        }
+                        session[SetGIInstalledInPSPropertyName(InstalledPSName)] = kInstalled;
+                        Installed = true;
+                        return true;
                     }
-                    else
-                    {
-                        GeneralSupport.Log(session, InstalledPSName + " was installed GI.");
-                    }
-                    session[SetGIInstalledInPSPropertyName(InstalledPSName)] = kInstalled;
-                    Installed = true;
-                    return true;
                 }
             }
 
