@@ -26,7 +26,7 @@ namespace Bootstrapper
             }
 
             public string Argument{ get; private set; }
-            public string Descripton { get; private set; }
+            public string Description { get; private set; }
             public EValuePolicy HasValue { get; private set; }
             public ECaseSensitivityPolicy CaseSensitive { get; private set; } = ECaseSensitivityPolicy.CaseInsensitive;
             public Dictionary<string, string> AllowedValues { get; private set; }
@@ -42,7 +42,7 @@ namespace Bootstrapper
             {
                 Argument = argument;
                 ShowDescription = false;
-                Descripton = string.Empty;
+                Description = string.Empty;
                 HasValue = ArgumentData.EValuePolicy.DoesNotHaveValue;
                 NoValueCallback = argumentCallback;
             }
@@ -50,7 +50,7 @@ namespace Bootstrapper
             public ArgumentData(string argument, string description, Action<Settings> argumentCallback)
             {
                 Argument = argument;
-                Descripton = description;
+                Description = description;
                 HasValue = ArgumentData.EValuePolicy.DoesNotHaveValue;
                 NoValueCallback = argumentCallback;
             }
@@ -58,7 +58,7 @@ namespace Bootstrapper
             public ArgumentData(string argument, string description, ECaseSensitivityPolicy sensitivity, Action<Settings, string> argumentCallback)
             {
                 Argument = argument;
-                Descripton = description;
+                Description = description;
                 HasValue = ArgumentData.EValuePolicy.HasValue;
                 CaseSensitive = sensitivity;
                 ValueCallback = argumentCallback;
@@ -67,7 +67,7 @@ namespace Bootstrapper
             public ArgumentData(string argument, string description, Dictionary<string, string> allowedValues, ECaseSensitivityPolicy sensitivity, Action<Settings, string> argumentCallback)
             {
                 Argument = argument;
-                Descripton = description;
+                Description = description;
                 HasValue = ArgumentData.EValuePolicy.HasValue;
                 AllowedValues = allowedValues;
                 CaseSensitive = sensitivity;
@@ -270,7 +270,7 @@ namespace Bootstrapper
             {
                 if(arg.ShowDescription)
                 {
-                    Console.WriteLine("  " + arg.Argument.PadRight(maxArgNameLength) + " - " + arg.Descripton);
+                    Console.WriteLine("  " + arg.Argument.PadRight(maxArgNameLength) + " - " + arg.Description);
 
                     if (arg.AllowedValues != null)
                     {

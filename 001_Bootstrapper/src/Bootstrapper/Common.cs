@@ -7,9 +7,9 @@ namespace Bootstrapper
         /// <summary>
         /// True when at least one process with this name is running.
         /// </summary>
-        public static bool DetectRunningExectuable(string exectuableName)
+        public static bool DetectRunningExecutable(string executableName)
         {
-            if (Process.GetProcessesByName(exectuableName).Length == 0)
+            if (Process.GetProcessesByName(executableName).Length == 0)
             {
                 return false;
             }

@@ -135,9 +135,9 @@ namespace Bootstrapper
                 uninstallerPI.Arguments = "/S";
                 try
                 {
-                    using (Process uinstallerP = Process.Start(uninstallerPI))
+                    using (Process uninstallerProcess = Process.Start(uninstallerPI))
                     {
-                        uinstallerP.WaitForExit();
+                        uninstallerProcess.WaitForExit();
                         Thread.Sleep(3000);
 
                         // Completion is not taken from the started process alone: after the pause
@@ -307,7 +307,7 @@ namespace Bootstrapper
         }
         public static bool DetectPhotoshopRunning()
         {
-            return Common.DetectRunningExectuable("Photoshop");
+            return Common.DetectRunningExecutable("Photoshop");
         }
 
         /// <summary>
@@ -315,10 +315,10 @@ namespace Bootstrapper
         /// </summary>
         public static bool DetectAdobeExtensionRunning()
         {
-            bool isRunning = Common.DetectRunningExectuable("Adobe Extension Manager CC");
+            bool isRunning = Common.DetectRunningExecutable("Adobe Extension Manager CC");
             if (!isRunning)
             {
-                isRunning = Common.DetectRunningExectuable("Adobe Extension Manager CS6");
+                isRunning = Common.DetectRunningExecutable("Adobe Extension Manager CS6");
             }
             return isRunning;
         }

@@ -310,8 +310,8 @@ namespace InstallerSupport
                 {
                     try
                     {
-                        DirectoryInfo dirSuspectseDirs = new DirectoryInfo(productInstallPath);
-                        foreach (var file in dirSuspectseDirs.EnumerateFiles(wildcardFileName))
+                        DirectoryInfo productInstallDir = new DirectoryInfo(productInstallPath);
+                        foreach (var file in productInstallDir.EnumerateFiles(wildcardFileName))
                         {
                             file.Delete();
                         }

@@ -103,9 +103,9 @@ namespace InstallerSupport
                             // match, so every qualifying host gets its own property.
                             if (subKeys != null && subKeys.Length > 0)
                             {
-                                foreach (string suKeyName in subKeys)
+                                foreach (string subKeyName in subKeys)
                                 {
-                                    CheckWix(session, giKey, suKeyName);
+                                    CheckWix(session, giKey, subKeyName);
                                 }
                             }
                         }
