@@ -75,8 +75,8 @@ namespace InstallerSupport
                     {
                         // The names are checked first because DeleteValue throws when the value is
                         // absent.
-                        string[] x = key.GetValueNames();
-                        foreach (var item in x)
+                        string[] valueNames = key.GetValueNames();
+                        foreach (var item in valueNames)
                         {
                             if ("analytics_enabled" == item)
                             {

@@ -40,7 +40,7 @@ namespace InstallerSupport
                         {
                             GeneralSupport.Log(session, InstalledPSName + " was installed GI.");
                         }
-                        session[SetGIInstalledInPSPropertyName(InstalledPSName)] = kInstalled;
+                        session[GetGIInstalledInPSPropertyName(InstalledPSName)] = kInstalled;
                         Installed = true;
                         return true;
                     }
@@ -92,7 +92,7 @@ namespace InstallerSupport
         /// <summary>
         /// For example a subkey named PS2024 gives P.Installed_GI_PS2024.
         /// </summary>
-        private static string SetGIInstalledInPSPropertyName(string InstalledPSName)
+        private static string GetGIInstalledInPSPropertyName(string InstalledPSName)
         {
             return "P.Installed_GI_" + InstalledPSName;
         }

@@ -92,16 +92,16 @@ namespace InstallerSupport
         [CustomAction]
         public static ActionResult FindInstalledMPVersions(Session session)
         {
-            var psInstallationInfo = new MAPublisherInstallationInfo();
-            psInstallationInfo.CheckIfInstalled(session);
+            var mpInstallationInfo = new MAPublisherInstallationInfo();
+            mpInstallationInfo.CheckIfInstalled(session);
             return ActionResult.Success;
         }
 
         [CustomAction]
         public static ActionResult FindInstalledGIVersions(Session session)
         {
-            var psInstallationInfo = new GeographicImagerInstallationInfo();
-            psInstallationInfo.CheckIfInstalled(session);
+            var giInstallationInfo = new GeographicImagerInstallationInfo();
+            giInstallationInfo.CheckIfInstalled(session);
             return ActionResult.Success;
         }
 
@@ -110,8 +110,8 @@ namespace InstallerSupport
         public static ActionResult UninstallNsis(Session session)
         {
 
-            var psInstallationInfo = new MAPublisherInstallationInfo();
-            psInstallationInfo.UninstallNsis(session);
+            var mpInstallationInfo = new MAPublisherInstallationInfo();
+            mpInstallationInfo.UninstallNsis(session);
             return ActionResult.Success;
         }
 
@@ -142,8 +142,8 @@ namespace InstallerSupport
         [CustomAction]
         public static ActionResult FindInstalledGeoExpress(Session session)
         {
-            var psInstallationInfo = new GeoExpressInstallationInfo();
-            psInstallationInfo.CheckIfInstalled(session);
+            var geInstallationInfo = new GeoExpressInstallationInfo();
+            geInstallationInfo.CheckIfInstalled(session);
             return ActionResult.Success;
         }
 

@@ -198,8 +198,8 @@ namespace Bootstrapper
         {
             bool bFound = false;
             bool bFoundCn = false;
-            LanguageItem.ELanguage result;
-            if (MSIHelper.GetLanguage(out bFound, out bFoundCn, out result) == false)
+            LanguageItem.ELanguage preferLanguage;
+            if (MSIHelper.GetLanguage(out bFound, out bFoundCn, out preferLanguage) == false)
             {
                 ShowPhotoshopNotExistDialog();
                 return;
@@ -247,8 +247,8 @@ namespace Bootstrapper
             // open.
             bool bCanClose = false;
 
-             NSISHelper NsisHelper = new NSISHelper(null);
-             if (NsisHelper.CheckInstalledNsis() == true)
+             NSISHelper nsisHelper = new NSISHelper(null);
+             if (nsisHelper.CheckInstalledNsis() == true)
              {
                  DialogResult result2 = ShowNsisFoundDialog();
                  switch (result2)
@@ -260,20 +260,20 @@ namespace Bootstrapper
                          // whether or not the uninstall succeeded. If saving fails, nothing is
                          // uninstalled and Uninstalled stays false, which leads to the
                          // install-anyway prompt.
-                         if(NsisHelper.DetectCustomDataFiles())
+                         if(nsisHelper.DetectCustomDataFiles())
                          {
-                             if(NsisHelper.SaveCustomDataFiles())
+                             if(nsisHelper.SaveCustomDataFiles())
                              {
                                 // Uninstall NSIS
-                                Uninstalled = NsisHelper.UninstallNsis();
+                                Uninstalled = nsisHelper.UninstallNsis();
 
                                  // Restore Custom Data Files
-                                NsisHelper.RestoreCustomDataFiles();
+                                nsisHelper.RestoreCustomDataFiles();
                              }
                          }
                          else
                          {
-                             Uninstalled = NsisHelper.UninstallNsis();
+                             Uninstalled = nsisHelper.UninstallNsis();
                          }
 
                          if (Uninstalled)
@@ -328,10 +328,10 @@ namespace Bootstrapper
                 m_splashImage.Image = (Bitmap)Resources.ResourceManager.GetObject("splash_" + language.LanguageCode);
 
                 // Get version and replace define if required (define is used because Wix localization table does not allow string substitution)
-                string newValue2 = LangHelper.GetDefineValue(resources, "$this.Text", "%VERSION%", "7.0.1");
-                if (newValue2 != null)
+                string newTitle = LangHelper.GetDefineValue(resources, "$this.Text", "%VERSION%", "7.0.1");
+                if (newTitle != null)
                 {
-                    this.Text = newValue2;
+                    this.Text = newTitle;
                 }
             }
         }

@@ -38,24 +38,24 @@ namespace Bootstrapper
                 {
                     if (localMachine != null)
                     {
-                        using (RegistryKey mpKey = localMachine.OpenSubKey(kGIKeyPath))
+                        using (RegistryKey giKey = localMachine.OpenSubKey(kGIKeyPath))
                         {
-                            if (mpKey != null)
+                            if (giKey != null)
                             {
-                                string[] allSupportedVersions = mpKey.GetSubKeyNames();
+                                string[] allSupportedVersions = giKey.GetSubKeyNames();
                                 if (allSupportedVersions != null && allSupportedVersions.Length > 0)
                                 {
                                     foreach (string version in allSupportedVersions)
                                     {
-                                        using (RegistryKey installedMPKey = mpKey.OpenSubKey(version))
+                                        using (RegistryKey installedGIKey = giKey.OpenSubKey(version))
                                         {
-                                            if (installedMPKey != null)
+                                            if (installedGIKey != null)
                                             {
                                                 // After the loop the path is non-null only if a
                                                 // version subkey passed CheckUninstaller, and the
                                                 // first such subkey wins.
                                                 NsisUninstallerPath = null;
-                                                if (CheckUninstaller(installedMPKey, version))
+                                                if (CheckUninstaller(installedGIKey, version))
                                                 {
                                                     Installed = true;
                                                     break;
@@ -224,15 +224,15 @@ namespace Bootstrapper
         /// A version whose key holds a string value named Installer is rejected. Only keys without
         /// it and with an InstallPath give an uninstaller path.
         /// </summary>
-        bool CheckUninstaller(RegistryKey InstalledMPKey, string InstalledAIName)
+        bool CheckUninstaller(RegistryKey installedGIKey, string version)
         {
-            var installed = InstalledMPKey.GetValue(kGIKeyInstaller) as string;
+            var installed = installedGIKey.GetValue(kGIKeyInstaller) as string;
             if (installed is string)
             {
                 return false;
             }
 
-            string uninstallPath = InstalledMPKey.GetValue(kGIKeyInstallPath) as string;
+            string uninstallPath = installedGIKey.GetValue(kGIKeyInstallPath) as string;
 
             if (uninstallPath != null)
             {
@@ -294,10 +294,10 @@ namespace Bootstrapper
         {
             // The folder and file name are fixed, so each run overwrites the package from the
             // previous one. CreateDirectory does nothing when the folder exists.
-            string mspPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\Evviza\\Installer";
-            string mspFile = "GeographicImager.7.0.1.68";
-            System.IO.Directory.CreateDirectory(mspPath);
-            NewMSITempFile = System.IO.Path.Combine(mspPath, mspFile);
+            string msiPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\Evviza\\Installer";
+            string msiFile = "GeographicImager.7.0.1.68";
+            System.IO.Directory.CreateDirectory(msiPath);
+            NewMSITempFile = System.IO.Path.Combine(msiPath, msiFile);
             File.WriteAllBytes(NewMSITempFile, Resources.EvvizaMsi);
         }
 
@@ -331,14 +331,14 @@ namespace Bootstrapper
         /// </summary>
         public static bool GetLanguage(out bool hasNonChinese, out bool hasChinese, out LanguageItem.ELanguage preferLanguage)
         {
-            LanguageItem.ELanguage mOSLanguage = LangHelper.GetOSLanguage();
+            LanguageItem.ELanguage osLanguage = LangHelper.GetOSLanguage();
             hasNonChinese = CheckLanguage("en_CA", "Prefer");
             hasChinese = CheckLanguage("zh_CN", "Current");
             if (hasChinese)
             {
                 if (hasNonChinese)
                 {
-                    preferLanguage = mOSLanguage;
+                    preferLanguage = osLanguage;
                 }
                 else
                 {

@@ -53,12 +53,12 @@ namespace InstallerSupport
 
         private bool CheckWix(Session session, RegistryKey giKey, string installedPSName)
         {
-            using (RegistryKey giKey_ = giKey.OpenSubKey(installedPSName))
+            using (RegistryKey psKey = giKey.OpenSubKey(installedPSName))
             {
-                if (giKey_ != null && (giKey_.GetValue(GeographicImagerInstallationInfo.kGIKeyInstaller) as string) == "WIX")
+                if (psKey != null && (psKey.GetValue(GeographicImagerInstallationInfo.kGIKeyInstaller) as string) == "WIX")
                 {
                     // Found!
-                    string giVersion = giKey_.GetValue(kGIKeyVersion) as string;
+                    string giVersion = psKey.GetValue(kGIKeyVersion) as string;
                     if (giVersion != null)
                     {
                         GeneralSupport.Log(session, installedPSName + " was installed GI " + giVersion + ".");
@@ -69,7 +69,7 @@ namespace InstallerSupport
                     }
                     // One property is written per qualifying subkey, so several hosts can be flagged
                     // in the same pass.
-                    session[SetGIInstalledInPSPropertyName(installedPSName)] = kInstalled;
+                    session[GetGIInstalledInPSPropertyName(installedPSName)] = kInstalled;
 
                     this.Installed = true;
 
@@ -125,7 +125,7 @@ namespace InstallerSupport
         /// Subkey names are inserted as they are, so the property name follows the registry's
         /// spelling and case exactly.
         /// </summary>
-        private static string SetGIInstalledInPSPropertyName(string InstalledPSName)
+        private static string GetGIInstalledInPSPropertyName(string InstalledPSName)
         {
             return "P.Installed_GI_" + InstalledPSName;
         }

@@ -239,7 +239,7 @@ namespace InstallerSupport
             // Add AI firewall rule.
             if (kNotInstalled != session[this.GetInstalledPropertyName()])
             {
-                string aiFireWallRule = this.GetAIFireWallRulePropertyName();
+                string aiFireWallRule = this.GetAIFireWallRuleName();
                 // A rule name that already exists skips both directions, even when only one of
                 // them is present.
                 if (this.CheckFirewallRuleExists(session, aiFireWallRule))
@@ -296,7 +296,7 @@ namespace InstallerSupport
             return "D." + this.VersionName + "_Executable_Path";
         }
 
-        private string GetAIFireWallRulePropertyName()
+        private string GetAIFireWallRuleName()
         {
             return "MAPublisher of " + this.VersionName;
         }

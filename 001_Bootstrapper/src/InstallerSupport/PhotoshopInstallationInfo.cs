@@ -284,8 +284,8 @@ namespace InstallerSupport
             {
                 // The rule name depends only on VersionName. If a rule with that name already
                 // exists, no new rules are added, so repeated runs do not create duplicates.
-                string aiFireWallRule = this.GetAIFireWallRulePropertyName();
-                if (this.CheckFirewallRuleExists(session, aiFireWallRule))
+                string psFireWallRule = this.GetPSFireWallRuleName();
+                if (this.CheckFirewallRuleExists(session, psFireWallRule))
                 {
                     // Already exists
                     return;
@@ -296,8 +296,8 @@ namespace InstallerSupport
                 string applicationPath = session[this.GetPSExecutablePathPropertyName()];
 
                 // Add inbound and outbound.
-                AddFirewallRuleExists(session, aiFireWallRule, "in", applicationPath);
-                AddFirewallRuleExists(session, aiFireWallRule, "out", applicationPath);
+                AddFirewallRuleExists(session, psFireWallRule, "in", applicationPath);
+                AddFirewallRuleExists(session, psFireWallRule, "out", applicationPath);
             }
         }
 
@@ -355,10 +355,10 @@ namespace InstallerSupport
             return "D." + this.VersionName + "_Executable_Path";
         }
 
-        private string GetAIFireWallRulePropertyName()
+        private string GetPSFireWallRuleName()
         {
-            // Also used as the firewall rule name. Changing it means existing rules are no longer
-            // found, so duplicates would be added.
+            // The firewall rule's name. Changing it means existing rules are no longer found, so
+            // duplicates would be added.
             return "GeographicImager of " + this.VersionName;
         }
 
@@ -479,14 +479,14 @@ namespace InstallerSupport
                 // Int32.Parse throws if the property was never set (the empty string) or is not
                 // numeric. The version properties must therefore already have been saved by
                 // CheckIfInstalled for PSCC2022.
-                int expectedMinorVersion = Int32.Parse(session["D."+psCode+"_Installed_Minor_Version"]);
-                int expectSubMinorVersion = Int32.Parse(session["D."+psCode+"_Installed_SubMinor_Version"]);
-                GeneralSupport.Log(session, string.Format(CultureInfo.InvariantCulture, "version {0}.{1}", expectedMinorVersion, expectSubMinorVersion));
+                int installedMinorVersion = Int32.Parse(session["D."+psCode+"_Installed_Minor_Version"]);
+                int installedSubMinorVersion = Int32.Parse(session["D."+psCode+"_Installed_SubMinor_Version"]);
+                GeneralSupport.Log(session, string.Format(CultureInfo.InvariantCulture, "version {0}.{1}", installedMinorVersion, installedSubMinorVersion));
 
                 // The files are needed from minor version 4, build 1 upward. For example, 4.0
                 // returns false, and both 4.1 and 5.0 return true.
-                if (expectedMinorVersion < 4) return false;
-                if (expectedMinorVersion == 4 && expectSubMinorVersion < 1) return false;
+                if (installedMinorVersion < 4) return false;
+                if (installedMinorVersion == 4 && installedSubMinorVersion < 1) return false;
 
                 return true;
             }
