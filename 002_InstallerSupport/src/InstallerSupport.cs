@@ -44,12 +44,11 @@ namespace InstallerSupport
         {
             IList<InstallationInfo> hostInstallations = IllustratorInstallationInfo.GetSupportedIllustratorVersions(session);
             InstallationInfo.FindInstalledVersions(session, hostInstallations);
-            var actionResult = ActionResult.Success;
             // During a removal that includes the F.General feature, host detection does not
             // matter, so P.NoHostsFound is left unset.
             if (session["REMOVE"] != "" && session["REMOVE"].IndexOf("F.General", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                return actionResult;
+                return ActionResult.Success;
             }
             // With no supported host left, P.NoHostsFound is raised; on a maintenance run
             // (Installed is set) repair and modify are switched back on in Add/Remove Programs.
@@ -62,7 +61,7 @@ namespace InstallerSupport
                     session["ARPNOMODIFY"] = "0";
                 }
             }
-            return actionResult;
+            return ActionResult.Success;
         }
 
         [CustomAction]
@@ -70,10 +69,9 @@ namespace InstallerSupport
         {
             IList<InstallationInfo> hostInstallations = PhotoshopInstallationInfo.GetSupportedPhotoshopVersions(session);
             InstallationInfo.FindInstalledVersions(session, hostInstallations);
-            var actionResult = ActionResult.Success;
             if (session["REMOVE"] != "" && session["REMOVE"].IndexOf("F.General", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                return actionResult;
+                return ActionResult.Success;
             }
             if (InstallationInfo.AreAnyVersionsAvailable(session, hostInstallations) == false)
             {
@@ -86,7 +84,7 @@ namespace InstallerSupport
             }
             // BINARY_LANGUAGE mirrors the detected language code; only the Photoshop path sets it.
             session["BINARY_LANGUAGE"] = session["P.LanguageCode"];
-            return actionResult;
+            return ActionResult.Success;
         }
 
         [CustomAction]

@@ -31,8 +31,7 @@ namespace Bootstrapper
             string oldValue = resources.GetString(resourceName);
 
             // Do string replacement, this is required because WIX localization tables don't allow string substitution
-            string targetString = target;
-            int index = oldValue.IndexOf(targetString);
+            int index = oldValue.IndexOf(target);
 
             // Return null if no define is found
             if (index < 0)
@@ -41,7 +40,7 @@ namespace Bootstrapper
             }
 
             // Do string replacement
-            int secondIndex = index + targetString.Length;
+            int secondIndex = index + target.Length;
 
             string firstPart = oldValue.Substring(0, index);
             string secondPart = oldValue.Substring(secondIndex);
@@ -58,9 +57,9 @@ namespace Bootstrapper
         public static void ApplyResourceToControl(Control control, ComponentResourceManager cmp, CultureInfo cultureInfo)
         {
             cmp.ApplyResources(control, control.Name, cultureInfo);
-            foreach(var childControl in control.Controls)
+            foreach(Control childControl in control.Controls)
             {
-                ApplyResourceToControl((Control)childControl, cmp, cultureInfo);
+                ApplyResourceToControl(childControl, cmp, cultureInfo);
             }
         }
 

@@ -250,8 +250,7 @@ namespace Bootstrapper
              NSISHelper nsisHelper = new NSISHelper(null);
              if (nsisHelper.CheckInstalledNsis() == true)
              {
-                 DialogResult result2 = ShowNsisFoundDialog();
-                 switch (result2)
+                 switch (ShowNsisFoundDialog())
                  {
                      case DialogResult.Yes:
                      {
@@ -328,7 +327,7 @@ namespace Bootstrapper
                 m_splashImage.Image = (Bitmap)Resources.ResourceManager.GetObject("splash_" + language.LanguageCode);
 
                 // Get version and replace define if required (define is used because Wix localization table does not allow string substitution)
-                string newTitle = LangHelper.GetDefineValue(resources, "$this.Text", "%VERSION%", "7.0.1");
+                string newTitle = LangHelper.GetDefineValue(resources, "$this.Text", LangHelper.kVersion, "7.0.1");
                 if (newTitle != null)
                 {
                     this.Text = newTitle;

@@ -226,8 +226,7 @@ namespace Bootstrapper
         /// </summary>
         bool CheckUninstaller(RegistryKey installedGIKey, string version)
         {
-            var installed = installedGIKey.GetValue(kGIKeyInstaller) as string;
-            if (installed is string)
+            if (installedGIKey.GetValue(kGIKeyInstaller) is string)
             {
                 return false;
             }
