@@ -341,12 +341,9 @@ namespace InstallerSupport
             messageBoxEx.AddButtons(buttons);
             messageBoxEx.Icon = icon;
 
-            var results = messageBoxEx.Show();
-
-
             // MessageBoxResult is set only for recognised results; any other result leaves the
             // earlier value in place. "Ok" from the dialog is stored as "OK".
-            switch (results)
+            switch (messageBoxEx.Show())
             {
                 case "Yes":
                     session["MessageBoxResult"] = "Yes";
